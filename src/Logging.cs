@@ -17,6 +17,14 @@ namespace ListwareForArcGis
         static Logging()
         {
             filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Norvira DATA/Listware for ArcGis", logName);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(filePath));
+            }
+            catch (System.Exception eLog)
+            {
+                // do Nothing: entries are then dropped, as logging never throws
+            }
         }
         /// <summary>
         /// Logging never throws, so callers can call it from catch blocks without further handling.
@@ -43,7 +51,7 @@ namespace ListwareForArcGis
         private static void WriteLine(string text)
         {
             // The file is opened and closed for each entry so no handle is held between writes; a
-            // missing folder or locked file just drops the entry.
+            // locked file just drops the entry.
             try
             {
                 using StreamWriter writer = File.AppendText(filePath);

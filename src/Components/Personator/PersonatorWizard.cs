@@ -44,6 +44,7 @@ namespace ListwareForArcGis.Components.Personator
                 {
                     MessageBox.Show("No MapView currently active.",
                                     "Norvira Listware");
+                    shouldRun = false;
                     return;
                 }
                 if (MapView.Active.GetSelectedLayers().Count == 0)
@@ -91,7 +92,7 @@ namespace ListwareForArcGis.Components.Personator
                 var canProgSource = new CancelableProgressorSource(progDialog);
 
 
-                await DoTheProcessingAsync(canProgSource, selectedFeatureLayer, personatorWizardData);
+                DisplayNewTable(await DoTheProcessingAsync(canProgSource, selectedFeatureLayer, personatorWizardData));
 
                 //Get the customer info again so it updates the credit count for the table/map notes
                 QueryCustomerInfo.QueryCustomerInfoResp? customerInfo = await GetCustomerInfoResp(personatorWizardData.License);
