@@ -126,7 +126,7 @@ namespace ListwareForArcGis.Components.Personator
         /// The selectedIds argument is replaced inside the method, so the caller's list stays
         /// empty. The ids reach the caller through the returned data object.
         /// </summary>
-        private async Task<PersonatorWizardData> InitializeWizardAsync(FeatureLayer selectedFeatureLayer, List<long> selectedIds, List<string> columnsToChoose)
+        internal async Task<PersonatorWizardData> InitializeWizardAsync(FeatureLayer selectedFeatureLayer, List<long> selectedIds, List<string> columnsToChoose)
         {
             PersonatorWizardData personatorWizardData = new PersonatorWizardData();
             var versionResult = await QueryVersionUpdate.IsVersionGood();
@@ -248,7 +248,7 @@ namespace ListwareForArcGis.Components.Personator
             }
         }
 
-        private void SaveUserSettings(PersonatorWizardData personatorWizardData)
+        internal void SaveUserSettings(PersonatorWizardData personatorWizardData)
         {
             // Save the user settings
             Properties.Settings.Default.License = personatorWizardData.License;
@@ -271,7 +271,7 @@ namespace ListwareForArcGis.Components.Personator
             Properties.Settings.Default.Save();
         }
 
-        private async Task<string?> DoTheProcessingAsync(CancelableProgressorSource cps, FeatureLayer featLayer, PersonatorWizardData personatorWizardData)
+        internal async Task<string?> DoTheProcessingAsync(CancelableProgressorSource cps, FeatureLayer featLayer, PersonatorWizardData personatorWizardData)
         {
             string? rtnVal = null;
 
