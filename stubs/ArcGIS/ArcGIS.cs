@@ -44,7 +44,8 @@ namespace ArcGIS.Core.Data
 
         public bool HasTable(string name) => tables.ContainsKey(name);
 
-        public T GetDefinition<T>(string name) where T : TableDefinition => (T)new TableDefinition(OpenDataset<Table>(name));
+        public T GetDefinition<T>(string name) where T : TableDefinition =>
+            HasTable(name) ? (T)new TableDefinition() : throw new InvalidOperationException("Table " + name + " does not exist.");
 
         public T OpenDataset<T>(string name) where T : Table =>
             tables.TryGetValue(name, out Table table) ? (T)table : throw new InvalidOperationException("Table " + name + " does not exist.");
@@ -101,8 +102,7 @@ namespace ArcGIS.Core.Data
 
     public class TableDefinition : IDisposable
     {
-        internal TableDefinition(Table table) { Table = table; }
-        internal Table Table { get; }
+        internal TableDefinition() { }
         public void Dispose() { }
     }
 
