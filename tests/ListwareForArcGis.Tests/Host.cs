@@ -113,13 +113,14 @@ namespace ListwareForArcGis.Tests
             foreach (string field in new[] { "Addr", "City", "State", "Zip" })
                 table.AddField(field, "TEXT");
             RowBuffer buffer = table.CreateRowBuffer();
+            InsertCursor cursor = table.CreateInsertCursor();
             for (int i = 1; i <= rows; i++)
             {
                 buffer["Addr"] = " " + i + " main st apt " + i;
                 buffer["City"] = "springfield";
                 buffer["State"] = "il";
                 buffer["Zip"] = "62704-0001";
-                table.CreateInsertCursor().Insert(buffer);
+                cursor.Insert(buffer);
             }
             var layer = new FeatureLayer("Parcels", table);
             layer.Select(Enumerable.Range(1, selected).Select(i => (long)i));
