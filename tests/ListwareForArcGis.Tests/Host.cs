@@ -132,13 +132,14 @@ namespace ListwareForArcGis.Tests
         }
 
         /// <summary>
-        /// Wizard data past the licence check (set here, as the token stand-in refuses every
-        /// licence) with the Parcels columns and some outputs chosen.
+        /// Wizard data as set up and past the licence check (set here, as the token stand-in
+        /// refuses every licence) with the Parcels columns and some outputs chosen.
         /// </summary>
         public static PersonatorWizardData Chosen() => new PersonatorWizardData
         {
             License = "test-licence",
             CustomerID = "test-customer",
+            ShouldRun = true,
             SourceObjectIdName = "OBJECTID",
             InputColumnAddr1 = "Addr",
             InputColumnCity = "City",

@@ -118,6 +118,7 @@ namespace ListwareForArcGis.Tests
             Assert.Equal(new[] { "OBJECTID", "md_ObjectID_1", "md_Address1", "md_Suite", "md_PostalCode", "md_MAK", "md_BaseMAK" }, table.Fields.Select(f => f.Name));
             Assert.Equal(205, table.Rows.Count);
             Assert.Equal(205, data.RowsProcessed);
+            Assert.True(data.ShouldRun);
             Row row = table.Rows.Single(r => (long)r["md_ObjectID_1"] == 150);
             Assert.Equal("150 MAIN ST", row["md_Address1"]);
             Assert.Equal("APT 150", row["md_Suite"]);
@@ -134,7 +135,7 @@ namespace ListwareForArcGis.Tests
         }
 
         [Fact]
-        public async Task ABatchTheServiceRefusesWritesNoRows()
+        public async Task ARefusedBatchAFailedRowReadOrNoGeodatabaseIsShownAndLeavesTheRunUnfinished()
         {
             FeatureLayer layer = Host.Layer(3, 3);
             PersonatorWizardData data = Host.Chosen();
@@ -145,6 +146,22 @@ namespace ListwareForArcGis.Tests
 
             Assert.Empty(Host.Gdb.OpenDataset<Table>(name).Rows);
             Assert.Equal(0, data.RowsProcessed);
+            Assert.Equal("A batch of 3 rows was not processed: No CustomerID was given.", MessageBox.Shown.Last());
+            Assert.False(data.ShouldRun);
+
+            data = Host.Chosen();
+            data.InputColumnCity = "Town";
+            data.SelectedObjectIDs = layer.GetSelection().GetObjectIDs();
+            await new PersonatorWizard().DoTheProcessingAsync(new CancelableProgressorSource(null), layer, data);
+            Assert.StartsWith("Exception caught while processing the rows: ", MessageBox.Shown.Last());
+            Assert.False(data.ShouldRun);
+
+            ArcGIS.Desktop.Core.Project.Current = new ArcGIS.Desktop.Core.Project();
+            data = Host.Chosen();
+            data.SelectedObjectIDs = layer.GetSelection().GetObjectIDs();
+            await new PersonatorWizard().DoTheProcessingAsync(new CancelableProgressorSource(null), layer, data);
+            Assert.StartsWith("Exception caught while processing: ", MessageBox.Shown.Last());
+            Assert.False(data.ShouldRun);
         }
     }
 }

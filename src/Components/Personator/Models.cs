@@ -74,7 +74,8 @@ namespace ListwareForArcGis.Components.Personator
             }
         }
         /// <summary>
-        /// Flag for wizard to use for when the Finish button is clicked.
+        /// Flag for wizard to use for when the Finish button is clicked. Processing clears it when
+        /// a step or a batch fails, so the run is not shown as complete.
         /// </summary>
         public bool ShouldRun { get; set; }
         /// <summary>

@@ -93,6 +93,8 @@ namespace ListwareForArcGis.Components.Personator
 
 
                 DisplayNewTable(await DoTheProcessingAsync(canProgSource, selectedFeatureLayer, personatorWizardData));
+                if (!personatorWizardData.ShouldRun)
+                    return;
 
                 //Get the customer info again so it updates the credit count for the table/map notes
                 QueryCustomerInfo.QueryCustomerInfoResp? customerInfo = await GetCustomerInfoResp(personatorWizardData.License);
@@ -286,7 +288,7 @@ namespace ListwareForArcGis.Components.Personator
                 personatorWizardData.RowsProcessed = 0;
 
                 // When the project has no geodatabase, both values are null. The code below then
-                // throws, and the bare catch ends the run quietly.
+                // throws, and the catch shows the error and ends the run unfinished.
                 var (datastore, geodatabase) = GetGeodatabaseFromProject();
 
                 try
@@ -307,12 +309,18 @@ namespace ListwareForArcGis.Components.Personator
 
                         //Create the new table
                         if (!await tableUtility.BuildTable(featLayer, newTableName))
+                        {
+                            personatorWizardData.ShouldRun = false;
                             return;
+                        }
                         ++cps.Progressor.Value;
                         cps.Progressor.Status = (cps.Progressor.Value * 100 / cps.Progressor.Max).ToString() + " % Completed";
                         cps.Progressor.Message = "Adding the Norvira columns...";
                         if (!await AddFieldsAsync(tableUtility, newTableName, newMdObjectIdFieldName, personatorWizardData))
+                        {
+                            personatorWizardData.ShouldRun = false;
                             return;
+                        }
                         ++cps.Progressor.Value;
                         cps.Progressor.Status = (cps.Progressor.Value * 100 / cps.Progressor.Max).ToString() + " % Completed";
                         cps.Progressor.Message = "Processing the selected data...";
@@ -324,8 +332,11 @@ namespace ListwareForArcGis.Components.Personator
                     }
                 }
 
-                catch
+                catch (Exception ex)
                 {
+                    Logging.LogError("An error occurred processing the data.", ex);
+                    MessageBox.Show("Exception caught while processing: " + ex.Message, "Norvira Listware");
+                    personatorWizardData.ShouldRun = false;
                     return;
                 }
                 finally
@@ -427,6 +438,8 @@ namespace ListwareForArcGis.Components.Personator
                             catch (Exception ex) 
                             {
                                 Logging.LogError("An error occurred calling processing the rows.", ex);
+                                MessageBox.Show("Exception caught while processing the rows: " + ex.Message, "Norvira Listware");
+                                personatorWizardData.ShouldRun = false;
                             }
 
                             // The flush runs whether or not the processing above threw, so
@@ -440,6 +453,8 @@ namespace ListwareForArcGis.Components.Personator
             catch (Exception ex)
             {
                 Logging.LogError("An error occurred calling reading and processing the data.", ex);
+                MessageBox.Show("Exception caught while reading and processing the data: " + ex.Message, "Norvira Listware");
+                personatorWizardData.ShouldRun = false;
             }
         } //end method
 
@@ -555,6 +570,15 @@ namespace ListwareForArcGis.Components.Personator
                         }
                     }
                 }
+            }
+            else
+            {
+                // The batch is not written, and the run is reported unfinished.
+                string message = "A batch of " + personatorRequest.Records.Count.ToString() + " rows was not processed: "
+                    + (personatorResponse?.TransmissionResults ?? "No response from the service.");
+                Logging.LogError(message, null);
+                MessageBox.Show(message, "Norvira Listware");
+                personatorWizardData.ShouldRun = false;
             }
 
             // Clear the lists and data table for the next round of data
