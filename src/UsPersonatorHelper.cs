@@ -75,7 +75,7 @@ namespace ListwareForArcGis
             bool success = false;
             int count = 0;
             // At most three attempts are made; any exception other than the throttling case counts
-            // as an attempt and is swallowed.
+            // as an attempt and is logged.
             while (count < MAXRETRY && !success)
             {
                 count++;
@@ -90,9 +90,12 @@ namespace ListwareForArcGis
                         Content = jsonRequest
                     };
 
-                    var cts = new CancellationTokenSource();
+                    using var cts = new CancellationTokenSource();
                     cts.CancelAfter(60000);
-                    using (var response = client.Send(httpRequestMessage)) {
+                    using (var response = await client.SendAsync(httpRequestMessage, cts.Token)) {
+                        // A throttled answer goes to the throttling wait below and is not counted.
+                        if (response.StatusCode == HttpStatusCode.TooManyRequests)
+                            throw new HttpRequestException(response.ReasonPhrase, null, response.StatusCode);
                         // Any received response ends the loop unless its status is transient, so
                         // other error codes return an empty string.
                         success = true;
@@ -114,13 +117,13 @@ namespace ListwareForArcGis
                         }
                     }
                 }
-                catch (System.Net.WebException wex)
+                catch (HttpRequestException wex)
                 {
-                    if (wex.Response is HttpWebResponse && ((HttpWebResponse)wex.Response).StatusCode == HttpStatusCode.TooManyRequests)
+                    if (wex.StatusCode == HttpStatusCode.TooManyRequests)
                     {
                         // A throttled attempt is not counted, so repeated throttling can keep this
                         // loop running past three tries.
-                        count--; //do not count this as a retry - shouldn't happen
+                        count--; //do not count this as a retry
                         DateTime now = System.DateTime.Now;
                         // Waits for the rest of the one second window since the last good call; if
                         // last good was 300 ms ago, sleeps 700 ms. Outside that window it sleeps
@@ -136,10 +139,15 @@ namespace ListwareForArcGis
                         }
                         Utility.throttleLastGood = System.DateTime.Now;
                     }
+                    else
+                    {
+                        Logging.LogError("An error occurred calling USPersonator.", wex);
+                    }
                 }
                 catch (Exception ex)
                 {
                     success = false;
+                    Logging.LogError("An error occurred calling USPersonator.", ex);
                 }
             }
             return rtnVal;

@@ -54,9 +54,10 @@ namespace ListwareForArcGis.Tests
         }
 
         [Fact]
-        public async Task UsPersonatorHelperRetriesTransientStatusesAndReadsErrorBodies()
+        public async Task UsPersonatorHelperRetriesTransientStatusesAndThrottlingAndReadsErrorBodies()
         {
             Host.Queue(503);
+            Host.Queue(429);
             PersonatorInterface.Response response = await UsPersonatorHelper.ProcessRequestAsync(Host.Request("test-licence"));
             Assert.Equal("7", response.Records.Single().RecordID);
             Assert.Equal("10001", response.Records.Single().PostalCode);
