@@ -77,10 +77,9 @@ namespace ListwareForArcGis.Components.Personator
                 return;
 
             bool? result = FrameworkApplication.ShowWizard("ListwareForArcGis_Module_PersonatorWizard", personatorWizardData);
-            bool dialogResult = true;
             // ShowWizard returns true only when the wizard is finished. Cancel or close returns
             // false or null and skips processing and saving the settings.
-            if( result == dialogResult ) //Finished
+            if( result == true ) //Finished
             {
                 SaveUserSettings(personatorWizardData);
 
@@ -194,7 +193,6 @@ namespace ListwareForArcGis.Components.Personator
                 long creditBalance = 0;
                 long creditUsage = 0;
 
-                QueryCustomerInfo qci = new QueryCustomerInfo();
                 QueryCustomerInfo.QueryCustomerInfoResp? customerInfo = await GetCustomerInfoResp(license);
                 if (customerInfo != null && customerInfo.Result == "")
                 {

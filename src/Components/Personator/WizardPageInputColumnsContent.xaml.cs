@@ -21,7 +21,6 @@ namespace ListwareForArcGis.Components.Personator
             // bound items first load.
             StepInputColumns theStep = this.DataContext as StepInputColumns;
             if (theStep == null) return;
-            PersonatorWizardData theWizardContent = theStep.WizardContent;
             // Requires an address line plus either city and state or a postal code; the name
             // columns play no part.
             if (theStep.MinimalInputAddressFieldsSelected() == true)
