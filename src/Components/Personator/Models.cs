@@ -27,7 +27,7 @@ namespace ListwareForArcGis.Components.Personator
         /// <summary>
         /// Notifies PropertyChanged
         /// </summary>
-        public event PropertyChangedEventHandler PropertyChanged = (object e, PropertyChangedEventArgs o) => { };
+        public event PropertyChangedEventHandler PropertyChanged = (object sender, PropertyChangedEventArgs e) => { };
         #endregion
 
         #region Properties
