@@ -60,6 +60,11 @@ namespace ListwareForArcGis
 
         private static string serviceUrl;
 
+        /// <summary>
+        /// The token service, which also answers the version lookup.
+        /// </summary>
+        internal static string ServiceUrl => serviceUrl;
+
         static QueryCustomerInfo()
         {
             serviceUrl = "https://creditservice.service.example/v3/json/service.svc";

@@ -15,23 +15,12 @@ namespace ListwareForArcGis.MDServices.TokenServer
             public string LatestVersion { get; set; }
         }
 
-        private static string serviceUrl;
-
-        static QueryVersionUpdate()
-        {
-            serviceUrl = "https://creditservice.service.example/v3/json/service.svc";
-            if (!string.IsNullOrEmpty(ListwareForArcGis.Properties.Settings.Default.TokenURL))
-            {
-                serviceUrl = ListwareForArcGis.Properties.Settings.Default.TokenURL;
-            }
-        }
-
         /// <summary>
         /// Returns (mandatory update, recommended update); a failed lookup asks for neither.
         /// </summary>
         public static async Task<(bool, bool)> IsVersionGood()
         {
-            QueryVersionUpdateResp resp = await MdHttpClient.GetJsonAsync<QueryVersionUpdateResp>(serviceUrl + "/QueryVersionUpdate");
+            QueryVersionUpdateResp resp = await MdHttpClient.GetJsonAsync<QueryVersionUpdateResp>(QueryCustomerInfo.ServiceUrl + "/QueryVersionUpdate");
             if (resp == null || !Version.TryParse(resp.MinimumVersion, out Version minimum) || !Version.TryParse(resp.LatestVersion, out Version latest))
             {
                 return (false, false);
